@@ -88,7 +88,7 @@ class Page : Panel {
 	/// <returns>false if always has no error (default)</returns>
 	public virtual bool Failed {
 		get { return false; }
-		protected set {}
+		set {}
 	}
 
 	/// <summary>

@@ -27,7 +27,7 @@ class FinishPage : Page
         {
             return failed;
         }
-        protected set
+        set
         {
             // Can only set to true, since failed == true means
             // that the state cannot be "reset" by setting it to

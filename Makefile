@@ -5,7 +5,7 @@ SOURCES = $(shell find src -name '*.cs')
 GDATA_SOURCES = $(wildcard stubs/Google.GData.Client/*.cs)
 TEST_SOURCES = $(wildcard tests/*.cs)
 
-all: bin/GxUploader.exe
+all: bin/GxUploader.exe bin/GxUploader.exe.config bin/PicasaWebStub.exe
 
 bin/Google.GData.Client.dll: $(GDATA_SOURCES)
 	mkdir -p bin
@@ -17,17 +17,33 @@ obj/App.resources: src/App.resx
 
 bin/GxUploader.exe: $(SOURCES) obj/App.resources bin/Google.GData.Client.dll
 	$(MCS) -target:winexe -out:$@ -r:System.Windows.Forms.dll -r:System.Drawing.dll \
-		-r:System.Xml.dll -r:bin/Google.GData.Client.dll \
+		-r:System.Xml.dll -r:System.Configuration.dll -r:bin/Google.GData.Client.dll \
 		-resource:obj/App.resources,App.resources $(SOURCES)
+
+bin/GxUploader.exe.config: src/GxUploader.exe.config
+	cp $< $@
+
+bin/PicasaWebStub.exe: stubs/PicasaWeb/PicasaWebStub.cs
+	mkdir -p bin
+	$(MCS) -out:$@ -r:System.Drawing.dll -r:System.Xml.dll $<
 
 bin/GxUploaderTests.dll: $(TEST_SOURCES) bin/GxUploader.exe
 	$(MCS) -target:library -out:$@ -pkg:nunit -r:bin/GxUploader.exe \
-		-r:bin/Google.GData.Client.dll -r:System.Drawing.dll $(TEST_SOURCES)
+		-r:bin/Google.GData.Client.dll -r:System.Drawing.dll -r:System.Configuration.dll $(TEST_SOURCES)
 
-test: all bin/GxUploaderTests.dll
+bin/GxUploaderTests.dll.config: tests/GxUploaderTests.dll.config
+	cp $< $@
+
+test: all bin/GxUploaderTests.dll bin/GxUploaderTests.dll.config
 	xvfb-run -a nunit-console -nologo -noshadow bin/GxUploaderTests.dll
 
-clean:
-	rm -rf bin obj TestResult.xml
+# the stand-in server with the account demo:secret, then the wizard:
+# make run LIST=list.ini OUT=out.ini [ARGS="-v -l JPN"]
+run: all
+	mono bin/PicasaWebStub.exe --data stub-data demo:secret & stub=$$!; sleep 1; \
+	mono bin/GxUploader.exe $(ARGS) $(LIST) $(OUT); rc=$$?; kill $$stub; exit $$rc
 
-.PHONY: all test clean
+clean:
+	rm -rf bin obj stub-data TestResult.xml
+
+.PHONY: all test run clean

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Configuration;
 using System.Text.RegularExpressions;
 using System.Drawing;
 using System.Windows.Forms;
@@ -139,6 +140,8 @@ public class AppConfig {
     
     public AppConfig() {
         gdata = new GDataHelper("lh2", "YOUR_APPLICATION_NAME");
+        string handler = ConfigurationManager.AppSettings["ClientLoginHandler"];
+        if (handler != null) gdata.RequestFactory.Handler = handler;
         ReadAuthRegistry();
         LoadDefaultStrings();
     }

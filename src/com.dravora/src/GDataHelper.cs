@@ -5,6 +5,7 @@ using System.Text;
 using System.Xml;
 using System.Globalization;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Security.Cryptography.X509Certificates;
@@ -13,7 +14,7 @@ using Google.GData.Client;
 
 public class GDataHelper : Service
 {
-    private const string BASE_URL = "http://picasaweb.google.com";
+    private static readonly string BASE_URL = ConfigurationManager.AppSettings["PicasaWebBaseUrl"] ?? "http://picasaweb.google.com";
     private string _username   = "";
     private string _password   = "";
     private string _auth_token = "";
@@ -101,7 +102,7 @@ public class GDataHelper : Service
     public List<Album> GetAlbumList()
     {
         FeedQuery query = new FeedQuery();
-        query.Uri = new Uri("http://picasaweb.google.com/data/feed/api/user/" + _username + "?kind=album");
+        query.Uri = new Uri(BASE_URL + "/data/feed/api/user/" + _username + "?kind=album");
 
         AtomFeed feed = null;
 
@@ -138,7 +139,7 @@ public class GDataHelper : Service
 
     public Album NewAlbum(string album_title, string access, string album_desc)
     {
-        Uri postUri = new Uri("http://picasaweb.google.com/data/feed/api/user/" + _username);
+        Uri postUri = new Uri(BASE_URL + "/data/feed/api/user/" + _username);
         GDataGAuthRequestFactory rf = this.RequestFactory as GDataGAuthRequestFactory;
         
         // Create POST HTTP request
@@ -274,7 +275,7 @@ public class GDataHelper : Service
             album    == null || album == "")
             return null;
         
-        Uri postUri = new Uri("http://picasaweb.google.com/data/feed/api/user/" + _username + "/album/" + album);
+        Uri postUri = new Uri(BASE_URL + "/data/feed/api/user/" + _username + "/album/" + album);
         GDataGAuthRequestFactory rf = this.RequestFactory as GDataGAuthRequestFactory;
         
         Random random   = new Random();

@@ -5,7 +5,7 @@ SOURCES = $(shell find src -name '*.cs')
 GDATA_SOURCES = $(wildcard stubs/Google.GData.Client/*.cs)
 TEST_SOURCES = $(wildcard tests/*.cs)
 
-all: bin/GxUploader.exe bin/GxUploader.exe.config bin/PicasaWebStub.exe
+all: bin/GxUploader.exe bin/GxUploader.exe.config bin/Strings.ini bin/PicasaWebStub.exe
 
 bin/Google.GData.Client.dll: $(GDATA_SOURCES)
 	mkdir -p bin
@@ -21,6 +21,9 @@ bin/GxUploader.exe: $(SOURCES) obj/App.resources bin/Google.GData.Client.dll
 		-resource:obj/App.resources,App.resources $(SOURCES)
 
 bin/GxUploader.exe.config: src/GxUploader.exe.config
+	cp $< $@
+
+bin/Strings.ini: src/Strings.ini
 	cp $< $@
 
 bin/PicasaWebStub.exe: stubs/PicasaWeb/PicasaWebStub.cs

@@ -55,7 +55,7 @@ class PicasaWebUploader {
             app_conf = new AppConfig(); // load credential
 
             // load strings
-            L10N.Load(Helper.GetExeDir() + "\\Strings.ini", lang_name);
+            L10N.Load(Path.Combine(Helper.GetExeDir(), "Strings.ini"), lang_name);
 
             app_conf.verbose = verbose;
 

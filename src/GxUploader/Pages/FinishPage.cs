@@ -113,7 +113,7 @@ class FinishPage : Page
 
         if (failed)
         {
-            Caption = L10N.Get("FINISH_TITLE_ERROR");
+            Caption = L10N.Get("FINISH_TITLE_FAILED");
             labelStatus.Text = L10N.Get("FINISH_STATUS_FAILED");
         }
         else

@@ -186,7 +186,9 @@ public class Helper {
             // replicate EXIF data
             for (int index=0; index<bitmap.PropertyIdList.Length; ++index) {
                 PropertyItem pi = bitmap.GetPropertyItem(bitmap.PropertyIdList[index]);
-                newbitmap.SetPropertyItem(pi);
+                try {
+                    newbitmap.SetPropertyItem(pi);
+                } catch {}  // a property the host cannot copy is passed over
             }
             
             return newbitmap;

@@ -234,7 +234,7 @@ internal class UploadPage : Page {
       for (int retry = 0; retry < 3; retry++) {
         upload_entry = app_conf.gdata.UploadPhoto(upload_path, album_name, photo.title, photo.summary);
         if (upload_entry != null) break;
-        if (app_conf.verbose) Console.WriteLine("Upload Photo: {0} {1} failed, retrying...");
+        if (app_conf.verbose) Console.WriteLine("Upload Photo: {0} {1} failed, retrying...", photo.title, retry + 1);
         System.Threading.Thread.Sleep(1000);
       }
       if (app_conf.verbose) Console.WriteLine("Upload Photo: {0} {1}", photo.title, upload_entry == null ? "failed" : "OK");

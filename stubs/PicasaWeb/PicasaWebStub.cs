@@ -161,8 +161,9 @@ class PicasaWebStub {
         album.id = (++ last_id).ToString();
         album.title = ChildText(doc, "atom:title");
         album.summary = ChildText(doc, "atom:summary");
-        if (ChildText(doc, "gphoto:access") != "")
-            album.access = ChildText(doc, "gphoto:access");
+        string access = ChildText(doc, "gphoto:access");
+        if (access != "")
+            album.access = access;
 
         // a name made from the title, unique for the user
         StringBuilder name = new StringBuilder();

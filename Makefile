@@ -32,7 +32,8 @@ bin/PicasaWebStub.exe: stubs/PicasaWeb/PicasaWebStub.cs
 
 bin/GxUploaderTests.dll: $(TEST_SOURCES) bin/GxUploader.exe
 	$(MCS) -target:library -out:$@ -pkg:nunit -r:bin/GxUploader.exe \
-		-r:bin/Google.GData.Client.dll -r:System.Drawing.dll -r:System.Configuration.dll $(TEST_SOURCES)
+		-r:bin/Google.GData.Client.dll -r:System.Drawing.dll -r:System.Windows.Forms.dll \
+		-r:System.Configuration.dll $(TEST_SOURCES)
 
 bin/GxUploaderTests.dll.config: tests/GxUploaderTests.dll.config
 	cp $< $@

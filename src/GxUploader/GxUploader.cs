@@ -141,7 +141,7 @@ public class AppConfig {
     public AppConfig() {
         gdata = new GDataHelper("lh2", "YOUR_APPLICATION_NAME");
         string handler = ConfigurationManager.AppSettings["ClientLoginHandler"];
-        if (handler != null) gdata.RequestFactory.Handler = handler;
+        if (handler != null) ((GDataGAuthRequestFactory)gdata.RequestFactory).Handler = handler;
         ReadAuthRegistry();
         LoadDefaultStrings();
     }

@@ -17,7 +17,7 @@ obj/App.resources: src/App.resx
 
 bin/GxUploader.exe: $(SOURCES) obj/App.resources bin/Google.GData.Client.dll
 	$(MCS) -target:winexe -out:$@ -r:System.Windows.Forms.dll -r:System.Drawing.dll \
-		-r:System.Xml.dll -r:System.Configuration.dll -r:bin/Google.GData.Client.dll \
+		-r:System.Xml.dll -r:System.Configuration.dll -r:System.Security.dll -r:bin/Google.GData.Client.dll \
 		-resource:obj/App.resources,App.resources $(SOURCES)
 
 bin/GxUploader.exe.config: src/GxUploader.exe.config

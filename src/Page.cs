@@ -262,6 +262,7 @@ class Page : Panel {
 	}
 
 	protected override void OnResize(EventArgs args) {
+		base.OnResize(args);
 		labelCaption.Location = new Point(0, 0);
 		ResizeFitHorz(labelCaption, this, 0);
 		labelCaption.Size = new Size(labelCaption.Size.Width, CAPTION_HEIGHT);

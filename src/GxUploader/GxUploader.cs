@@ -156,8 +156,14 @@ public class AppConfig {
         String[] a = Regex.Split(s, "\\s+");
         if (a.Length > 1 && a[0] != "" && a[1] != "") {
             try {
-                string gmail = Helper.Decrypt(a[0], "GPS");
-                string pass = Helper.Decrypt(a[1], "GPS");
+                string gmail, pass;
+                try {
+                    gmail = Helper.Unprotect(a[0]);
+                    pass = Helper.Unprotect(a[1]);
+                } catch (CryptographicException) {  // stored by an earlier version
+                    gmail = Helper.Decrypt(a[0], "GPS");
+                    pass = Helper.Decrypt(a[1], "GPS");
+                }
                 gdata.SetCredentials(gmail, pass);
                 reg_auth = s;
             } catch {}
@@ -170,8 +176,8 @@ public class AppConfig {
         if (key == null) return false;
         
         try {
-            string gmail = Helper.Encrypt(gdata.Username, "GPS");
-            string pass = Helper.Encrypt(gdata.Password, "GPS");
+            string gmail = Helper.Protect(gdata.Username);
+            string pass = Helper.Protect(gdata.Password);
             key.SetValue("Auth", gmail + " " + pass);
         } catch (Exception e) {
             Console.Error.WriteLine(e);
@@ -478,6 +484,7 @@ public class MainForm : Form {
     }
 
     protected override void OnResize(EventArgs args) {
+        base.OnResize(args);
     }
 
     private void buttonCancel_Click(object sender, EventArgs e) {

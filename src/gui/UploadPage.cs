@@ -179,7 +179,7 @@ internal class UploadPage : Page {
 
   private void backgroundWorker_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e) {
     in_progress = true;
-    NotifyUpdated();
+    Invoke(new MethodInvoker(NotifyUpdated));
     string album_name = app_conf.upload_album_name;
     bool create_album = false;
     if (app_conf.create_new_album) create_album = true;
@@ -189,11 +189,13 @@ internal class UploadPage : Page {
       while (paused) System.Threading.Thread.Sleep(100);
       if (backgroundWorker.CancellationPending) {
         e.Cancel = true;
-        break;
+        return;
       }
       AppConfig.Photo photo = app_conf.upload_photos[i];
-      labelStatus.Text = string.Format(L10N.Get("UPLOAD_STATUS"), i + 1, app_conf.upload_photos.Count);
-      labelName.Text = photo.title;
+      Invoke((MethodInvoker)delegate {
+        labelStatus.Text = string.Format(L10N.Get("UPLOAD_STATUS"), i + 1, app_conf.upload_photos.Count);
+        labelName.Text = photo.title;
+      });
 
       Bitmap bmp = new Bitmap(photo.path);
       Size image_size = pictureBoxThumb.ClientSize;
@@ -204,8 +206,11 @@ internal class UploadPage : Page {
       Image thumb = bmp.GetThumbnailImage(thumb_size.Width, thumb_size.Height, null, IntPtr.Zero);
       Graphics thumb_gc = Graphics.FromImage(thumb);
       thumb_gc.DrawRectangle(pen_lightgray, 1, 1, thumb_size.Width - 2, thumb_size.Height - 2);
-      pictureBoxThumb.Image = thumb;
-      pictureBoxThumb.Refresh();
+      thumb_gc.Dispose();
+      Invoke((MethodInvoker)delegate {
+        pictureBoxThumb.Image = thumb;
+        pictureBoxThumb.Refresh();
+      });
 
       if (create_album) {
         create_album = false;
@@ -229,6 +234,7 @@ internal class UploadPage : Page {
         if (Helper.ResizeBitmap(upload_path, resized_path, size))
           upload_path = resized_path;
       }
+      bmp.Dispose();
       
       if (app_conf.verbose) Console.WriteLine("Upload Photo: {0}", photo.title);
       for (int retry = 0; retry < 3; retry++) {

@@ -135,6 +135,13 @@ class FinishPage : Page
 
     public void TimerCallback(Object obj)
     {
+        // the timer ticks on a pool thread: the page is updated on its own
+        if (InvokeRequired)
+        {
+            Invoke(new TimerCallback(TimerCallback), obj);
+            return;
+        }
+
         if (pending <= 0)
         {
             // Okay, paint it black -- the Wizard will close it.

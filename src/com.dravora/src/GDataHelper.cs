@@ -14,7 +14,7 @@ using Google.GData.Client;
 
 public class GDataHelper : Service
 {
-    private static readonly string BASE_URL = ConfigurationManager.AppSettings["PicasaWebBaseUrl"] ?? "http://picasaweb.google.com";
+    private static readonly string BASE_URL = ConfigurationManager.AppSettings["PicasaWebBaseUrl"] ?? "https://picasaweb.google.com";
     private string _username   = "";
     private string _password   = "";
     private string _auth_token = "";

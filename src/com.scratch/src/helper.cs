@@ -135,6 +135,19 @@ public class Helper {
         return System.Text.Encoding.Unicode.GetString(clear_bytes);
     }
     
+    /// Protect a string with the current user's own key (DPAPI): no key in the code
+    public static string Protect(string clear_text)
+    {
+        byte[] clear_bytes = System.Text.Encoding.Unicode.GetBytes(clear_text);
+        return Convert.ToBase64String(ProtectedData.Protect(clear_bytes, null, DataProtectionScope.CurrentUser));
+    }
+    
+    public static string Unprotect(string cipher_text)
+    {
+        byte[] cipher_data = Convert.FromBase64String(cipher_text);
+        return System.Text.Encoding.Unicode.GetString(ProtectedData.Unprotect(cipher_data, null, DataProtectionScope.CurrentUser));
+    }
+    
     public static bool WriteTextFile(string filepath, string text)
     {
         try {
@@ -150,15 +163,13 @@ public class Helper {
     public static bool ResizeBitmap(string orig_file, string new_file, Size bounds)
     {
         try {
-            Bitmap bitmap  = new Bitmap(orig_file);
-            Bitmap rebuild = ResizeBitmap(bitmap, bounds);
-            
-            if (rebuild == null)
-                return false;
-            
-            rebuild.Save(new_file, bitmap.RawFormat);
-            
-            rebuild = null;
+            using (Bitmap bitmap  = new Bitmap(orig_file))
+            using (Bitmap rebuild = ResizeBitmap(bitmap, bounds)) {
+                if (rebuild == null)
+                    return false;
+                
+                rebuild.Save(new_file, bitmap.RawFormat);
+            }
         } catch {
             return false;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Microsoft.Win32;
 using NUnit.Framework;
 
 [TestFixture]
@@ -37,5 +38,24 @@ public class AppConfigTests {
         AppConfig conf = new AppConfig();
         Assert.IsFalse(conf.LoadUploadList("/nonexistent/list.ini"));
         Assert.AreEqual(0, conf.upload_photos.Count);
+    }
+
+    [Test]
+    public void RememberedLoginIsReadBackAndStoredUnderTheUsersKey() {
+        // as an earlier version stored it
+        Registry.CurrentUser.CreateSubKey("Software\\DorveTo\\GPS\\WebAlbumTools\\GooglePicasa").SetValue("Auth",
+            Helper.Encrypt("demo", "GPS") + " " + Helper.Encrypt("secret", "GPS"));
+        AppConfig conf = new AppConfig();
+        Assert.AreEqual("demo", conf.gdata.Username);
+        Assert.AreEqual("secret", conf.gdata.Password);
+
+        Assert.IsTrue(conf.WriteAuthRegistry());
+        AppConfig next = new AppConfig();
+        Assert.AreEqual("demo", next.gdata.Username);
+        Assert.AreEqual("secret", next.gdata.Password);
+        StringAssert.DoesNotContain(Helper.Encrypt("secret", "GPS"), next.reg_auth);
+
+        next.RemoveAuthRegistry();
+        Assert.AreEqual("", new AppConfig().reg_auth);
     }
 }

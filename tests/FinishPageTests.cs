@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
 using NUnit.Framework;
@@ -37,5 +38,14 @@ public class FinishPageTests {
         Control page = ShowFinishPage(true);
         Assert.AreEqual("Upload Failed", Caption(page));
         Assert.AreEqual("Failed to upload photos.", page.Controls["labelStatus"].Text);
+    }
+
+    [Test]
+    public void PageRaisesResize() {
+        Control page = ShowFinishPage(false);
+        bool resized = false;
+        page.Resize += delegate { resized = true; };
+        page.Size = new Size(524, 340);
+        Assert.IsTrue(resized);
     }
 }

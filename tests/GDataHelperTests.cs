@@ -3,9 +3,12 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using NUnit.Framework;
 
-// GDataHelper, as AppConfig sets it up, against the stand-in server of stubs/PicasaWeb
+// GDataHelper and the upload page, as AppConfig sets them up, against the stand-in server of stubs/PicasaWeb
 [TestFixture]
 public class GDataHelperTests {
     private Process stub;
@@ -93,5 +96,66 @@ public class GDataHelperTests {
         Assert.AreEqual(1, gdata.GetAlbumList().Find(a => a.name == "Uploads").numphotos);
 
         Assert.IsNull(gdata.UploadPhoto(photo, "NoSuchAlbum", "photo.jpg", "Tokyo"));
+    }
+
+    // the upload page as the wizard runs it (UploadPage is internal: reached through reflection)
+    private static Control RunUploadPage(string output, bool cancel) {
+        AppConfig conf = new AppConfig();
+        conf.gdata.SetCredentials("demo", "secret");
+        conf.upload_album_title = "Upload Page";
+        conf.new_album_access = "public";
+        conf.max_size = 640;
+        conf.output_file = output;
+        AppConfig.Photo photo = new AppConfig.Photo();
+        photo.title = "photo.jpg";
+        photo.path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../tests/data/photo.jpg");
+        conf.upload_photos.Add(photo);
+
+        Type type = typeof(AppConfig).Assembly.GetType("UploadPage");
+        Control page = (Control)Activator.CreateInstance(type);
+        type.GetProperty("AppConfig").SetValue(page, conf, null);
+        page.CreateControl();
+        System.ComponentModel.BackgroundWorker worker = (System.ComponentModel.BackgroundWorker)type
+            .GetField("backgroundWorker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page);
+        if (cancel) type.GetMethod("Pause").Invoke(page, null);   // as the Cancel box does
+        type.GetMethod("OnEnterPage").Invoke(page, null);
+        if (cancel) {
+            type.GetMethod("ClickCancel").Invoke(page, null);
+            type.GetMethod("Resume").Invoke(page, null);
+        }
+        while (worker.IsBusy) {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+        Application.DoEvents();
+        return page;
+    }
+
+    private static bool Failed(Control page) {
+        return (bool)page.GetType().GetProperty("Failed").GetValue(page, null);
+    }
+
+    [Test]
+    public void UploadPageUploadsOnTheWorkerAndWritesTheOutput() {
+        string output = Path.GetTempFileName();
+        Control.CheckForIllegalCrossThreadCalls = true;
+        try {
+            Assert.IsFalse(Failed(RunUploadPage(output, false)));
+        } finally {
+            Control.CheckForIllegalCrossThreadCalls = false;
+        }
+        string text = File.ReadAllText(output);
+        File.Delete(output);
+        StringAssert.Contains("Title = Upload Page", text);
+        StringAssert.Contains("[photo.jpg]", text);
+        StringAssert.Contains("Width = 640", text);
+        StringAssert.Contains("Download URL = http://127.0.0.1:18880/data/media/demo/UploadPage/", text);
+    }
+
+    [Test]
+    public void CancelledUploadWritesNoOutput() {
+        string output = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ini");
+        Assert.IsTrue(Failed(RunUploadPage(output, true)));
+        Assert.IsFalse(File.Exists(output));
     }
 }

@@ -135,7 +135,7 @@ class FinishPage : Page
 
     public void TimerCallback(Object obj)
     {
-        // the timer ticks on a pool thread: the page is updated on its own
+        // the timer ticks on a pool thread: the page is updated on the thread that owns it
         if (InvokeRequired)
         {
             Invoke(new TimerCallback(TimerCallback), obj);

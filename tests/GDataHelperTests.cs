@@ -117,7 +117,7 @@ public class GDataHelperTests {
         page.CreateControl();
         System.ComponentModel.BackgroundWorker worker = (System.ComponentModel.BackgroundWorker)type
             .GetField("backgroundWorker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page);
-        if (cancel) type.GetMethod("Pause").Invoke(page, null);   // as the Cancel box does
+        if (cancel) type.GetMethod("Pause").Invoke(page, null);   // paused, as while the Cancel box is up
         type.GetMethod("OnEnterPage").Invoke(page, null);
         if (cancel) {
             type.GetMethod("ClickCancel").Invoke(page, null);

@@ -24,7 +24,7 @@ internal class SettingsPage : Page {
   List<GDataHelper.Album> albums = null;
 
   public SettingsPage() : base() {
-    _button_mask = 6u;
+    _button_mask = BUTTON_NEXT | BUTTON_CANCEL;
     InitializeComponent();
     ValidateState();
   }

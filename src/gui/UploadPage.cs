@@ -21,7 +21,7 @@ internal class UploadPage : Page {
   private System.ComponentModel.BackgroundWorker backgroundWorker;
 
   public UploadPage() : base() {
-    _button_mask = 6u;
+    _button_mask = BUTTON_NEXT | BUTTON_CANCEL;
     InitializeComponent();
     ValidateState();
   }

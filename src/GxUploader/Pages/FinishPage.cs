@@ -13,7 +13,7 @@ class FinishPage : Page
 
     public FinishPage()
     {
-        _button_mask = 8u;
+        _button_mask = BUTTON_FINISH;
         
         InitializeComponent();
         UpdateData();
@@ -47,7 +47,7 @@ class FinishPage : Page
         Controls.Add(labelStatus);
         
         int first_line_y = 64;
-        int calc_start_x = HasSidebar() ? 160 : 0;
+        int calc_start_x = HasSidebar() ? SIDEBAR_IMAGE_WIDTH : 0;
 
         // 
         // labelAlbum

@@ -333,8 +333,8 @@ public class GDataHelper : Service
         string[] gpsinfo = ExtractGpsInfo(filepath);
 
         if (gpsinfo != null) {
-            string tmp = "<georss:where><gml:Point><gml:pos>{0} {1}</gml:pos></gml:Point></georss:where>\r\n";
-            part_geo = string.Format(tmp, gpsinfo[0], gpsinfo[1]);
+            part_geo = string.Format("<georss:where><gml:Point><gml:pos>{0} {1}</gml:pos></gml:Point></georss:where>\r\n",
+                                     gpsinfo[0], gpsinfo[1]);
 
             Log.WriteLine("Geo info of {0}:\r\n{1}", name, part_geo);
         }
@@ -709,7 +709,6 @@ public class GDataHelper : Service
 
         bool ns = true;
         bool ew = true;
-        double v;
 
         double dd;
         double mm;
@@ -722,7 +721,7 @@ public class GDataHelper : Service
         foreach (PropertyItem pi in items) {
             switch (pi.Id) {
             case 1:  // GPS latitude ref, 'N' or 'S'
-                ns = (pi.Value[0] == (char)'N');
+                ns = (pi.Value[0] == 'N');
                 found |= 1;
                 break;
 
@@ -735,7 +734,7 @@ public class GDataHelper : Service
                 break;
 
             case 3:  // GPS longitude ref, 'E' or 'W'
-                ew = (pi.Value[0] == (char)'E');
+                ew = (pi.Value[0] == 'E');
                 found |= 4;
                 break;
                 

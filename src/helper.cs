@@ -45,8 +45,8 @@ public class Helper {
         if (box.Width == 0 || box.Height == 0)
             return new Size(0,0);
             
-        double ratio_x = (double)src.Width  / (double)box.Width;
-        double ratio_y = (double)src.Height / (double)box.Height;
+        double ratio_x = (double)src.Width  / box.Width;
+        double ratio_y = (double)src.Height / box.Height;
             
         if (ratio_x <= 1.0 && ratio_y <= 1.0) {
             // no resizing

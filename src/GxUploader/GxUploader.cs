@@ -91,7 +91,7 @@ class PicasaWebUploader {
         
         // delete temp file, ignore errors
         for (int i = 0; i < app_conf.del_files.Count; i ++) {
-            string del_file = (string)app_conf.del_files[i];
+            string del_file = app_conf.del_files[i];
             try {
                 File.Delete(del_file);
             } catch {}
@@ -416,7 +416,7 @@ public class MainForm : Form {
         this.MinimizeBox = false;
         this.Name = "MainForm";
         this.Text = L10N.Get("APP_NAME");
-        this.AcceptButton = (buttonNext as IButtonControl);
+        this.AcceptButton = buttonNext;
 
         // 
         // pages

@@ -286,7 +286,7 @@ internal class SettingsPage : Page {
       app_conf.upload_album_title = album.title;
       app_conf.upload_album_desc = album.desc;
       app_conf.upload_album_name = album.name;
-      app_conf.create_new_album = false; ;
+      app_conf.create_new_album = false;
     }
     return true;
   }
@@ -333,11 +333,10 @@ internal class SettingsPage : Page {
     }
     textBoxAlbumTitle.Visible = create;
     comboBoxAlbumTitle.Visible = !create;
-    bool pub = radioButtonCreate.Checked;
-    radioButtonPublic.Visible = pub;
-    radioButtonUnlisted.Visible = pub;
-    labelVisibility.Visible = !pub;
-    labelAlbumInfo.Visible = !pub;
+    radioButtonPublic.Visible = create;
+    radioButtonUnlisted.Visible = create;
+    labelVisibility.Visible = !create;
+    labelAlbumInfo.Visible = !create;
     ValidateState();
   }
 

@@ -68,9 +68,6 @@ internal class UploadPage : Page {
     this.Controls.Add(this.labelStatus);
 
     int top = 64;
-    int left = 0;
-    if (HasSidebar())
-      left = 160;
 
     //
     // pictureBoxThumb
@@ -181,8 +178,7 @@ internal class UploadPage : Page {
     in_progress = true;
     Invoke(new MethodInvoker(NotifyUpdated));
     string album_name = app_conf.upload_album_name;
-    bool create_album = false;
-    if (app_conf.create_new_album) create_album = true;
+    bool create_album = app_conf.create_new_album;
     app_conf.gdata.GenerateAuthToken();
     Pen pen_lightgray = new Pen(Color.FromArgb(64, 64, 64), 2);
     for (int i = 0; i < app_conf.upload_photos.Count; i++) {

@@ -81,8 +81,7 @@ class FinishPage : Page
     {
         if (!Failed)
         {
-            TimerCallback sendCallback = new TimerCallback(TimerCallback);
-            timer = new System.Threading.Timer(sendCallback, null, 0, 1000);
+            timer = new System.Threading.Timer(new TimerCallback(TimerCallback), null, 0, 1000);
         }
     }
 

@@ -107,7 +107,7 @@ class LoginPage : Page {
 		textBoxPassword.Text = "";
 		textBoxPassword.TextChanged += new System.EventHandler(this.login_TextChanged);
 
-		// checkbox checkbox
+		// remember checkbox
 		checkBoxRemember.AutoSize = false;
 		checkBoxRemember.Location = new Point(textBoxPassword.Location.X, textBoxPassword.Location.Y + textBoxPassword.Size.Height + 4);
 		checkBoxRemember.Name = "checkBoxRemember";

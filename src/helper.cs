@@ -180,16 +180,16 @@ public class Helper {
     {
         try {
             Size   orig_size = bitmap.Size;
-            Size   srink_size = GetShrinkToFitSize(bitmap.Size, bounds);
+            Size   shrink_size = GetShrinkToFitSize(bitmap.Size, bounds);
             
-            Bitmap newbitmap = new Bitmap(srink_size.Width, srink_size.Height, bitmap.PixelFormat);
+            Bitmap newbitmap = new Bitmap(shrink_size.Width, shrink_size.Height, bitmap.PixelFormat);
             newbitmap.SetResolution(bitmap.HorizontalResolution, bitmap.VerticalResolution);
             
             //Draw the Canvas
             Graphics imgCanvas = Graphics.FromImage(newbitmap);
             imgCanvas.InterpolationMode = InterpolationMode.HighQualityBicubic;
             imgCanvas.DrawImage(bitmap,
-                new Rectangle(Point.Empty, srink_size),
+                new Rectangle(Point.Empty, shrink_size),
                 new Rectangle(Point.Empty, orig_size),
                 GraphicsUnit.Pixel);
             imgCanvas.Dispose();

@@ -180,7 +180,7 @@ internal class UploadPage : Page {
     string album_name = app_conf.upload_album_name;
     bool create_album = app_conf.create_new_album;
     app_conf.gdata.GenerateAuthToken();
-    Pen pen_lightgray = new Pen(Color.FromArgb(64, 64, 64), 2);
+    Pen pen_border = new Pen(Color.FromArgb(64, 64, 64), 2);
     for (int i = 0; i < app_conf.upload_photos.Count; i++) {
       while (paused) System.Threading.Thread.Sleep(100);
       if (backgroundWorker.CancellationPending) {
@@ -201,7 +201,7 @@ internal class UploadPage : Page {
         resize_size = Helper.GetShrinkToFitSize(bmp.Size, new Size(this.AppConfig.max_size, this.AppConfig.max_size));
       Image thumb = bmp.GetThumbnailImage(thumb_size.Width, thumb_size.Height, null, IntPtr.Zero);
       Graphics thumb_gc = Graphics.FromImage(thumb);
-      thumb_gc.DrawRectangle(pen_lightgray, 1, 1, thumb_size.Width - 2, thumb_size.Height - 2);
+      thumb_gc.DrawRectangle(pen_border, 1, 1, thumb_size.Width - 2, thumb_size.Height - 2);
       thumb_gc.Dispose();
       Invoke((MethodInvoker)delegate {
         pictureBoxThumb.Image = thumb;

@@ -108,7 +108,8 @@ public class GDataHelper : Service
 
         try {
             feed = Query(query);
-        } catch {
+        } catch (Exception ex) {
+            Log.WriteLine(ex);
             return null;
         }
         
@@ -201,8 +202,9 @@ public class GDataHelper : Service
         AtomEntry entry = null;
         
         // get response
+        HttpWebResponse response = null;
         try{
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+            response = (HttpWebResponse)request.GetResponse();
             if (response == null)
                 return null;
 
@@ -221,9 +223,11 @@ public class GDataHelper : Service
             if (entry == null)
                 return null;
         
-        } catch (WebException ex) {
+        } catch (Exception ex) {
             Console.Error.WriteLine(ex);
             return null;
+        } finally {
+            if (response != null) response.Close();
         }
         
         entry.Service = this;
@@ -237,7 +241,8 @@ public class GDataHelper : Service
             album.desc  = entry.Summary.Text;
             album.numphotos = UInt32.Parse(data["numphotos"]);
             album.access    = data["access"] == "public" ? 0 : 1;
-        } catch (Exception) {
+        } catch (Exception ex) {
+            Log.WriteLine(ex);
             return null;
         }
         
@@ -369,15 +374,13 @@ public class GDataHelper : Service
         writer.Flush();
         
         // write JPEG
-        FileStream filestream = new FileStream(filepath, FileMode.Open, FileAccess.Read);
-        
-        byte[] buf = new byte[1024];
-        int    num;
-        
-        while ((num=filestream.Read(buf, 0, buf.Length)) > 0)
-            stream.Write(buf, 0, num);
-        
-        filestream.Close();
+        using (FileStream filestream = new FileStream(filepath, FileMode.Open, FileAccess.Read)) {
+            byte[] buf = new byte[1024];
+            int    num;
+            
+            while ((num=filestream.Read(buf, 0, buf.Length)) > 0)
+                stream.Write(buf, 0, num);
+        }
         
         
         // write boundary terminator
@@ -392,8 +395,9 @@ public class GDataHelper : Service
         AtomEntry entry = null;
         
         // get response
+        HttpWebResponse response = null;
         try{
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+            response = (HttpWebResponse)request.GetResponse();
             if (response == null)
                 return null;
 
@@ -411,9 +415,11 @@ public class GDataHelper : Service
             if (entry == null)
                 return null;
             
-        } catch (WebException ex) {
+        } catch (Exception ex) {
             Log.WriteLine(ex);
             return null;
+        } finally {
+            if (response != null) response.Close();
         }
         
         entry.Service = this;
@@ -542,7 +548,7 @@ public class GDataHelper : Service
         }
 
         HttpWebResponse httpResponse = response as HttpWebResponse;
-        if (httpResponse != null) {
+        if (httpResponse != null) try {
             if (!httpResponse.ContentType.StartsWith("text"))
                 throw new GDataRequestException("Execution of authentication request returned unexpected content type: " +
                                                 httpResponse.ContentType,
@@ -563,10 +569,9 @@ public class GDataHelper : Service
             int result = (int)httpResponse.StatusCode;
             if (result != 200)
                 throw new GDataRequestException("Execution of authentication request returned unexpected result: " + result, httpResponse);
-        }
-
-        if (httpResponse != null)
+        } finally {
             httpResponse.Close();
+        }
 
         return token;
     }
@@ -705,6 +710,7 @@ public class GDataHelper : Service
         }
 
         PropertyItem[]  items = bmp.PropertyItems;
+        bmp.Dispose();
         int found = 0;
 
         bool ns = true;

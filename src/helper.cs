@@ -151,9 +151,8 @@ public class Helper {
     public static bool WriteTextFile(string filepath, string text)
     {
         try {
-            StreamWriter writer = new StreamWriter(filepath);
-            writer.Write(text);
-            writer.Close();
+            using (StreamWriter writer = new StreamWriter(filepath))
+                writer.Write(text);
             return true;
         } catch {}
         
@@ -182,7 +181,8 @@ public class Helper {
             Size   orig_size = bitmap.Size;
             Size   shrink_size = GetShrinkToFitSize(bitmap.Size, bounds);
             
-            Bitmap newbitmap = new Bitmap(shrink_size.Width, shrink_size.Height, bitmap.PixelFormat);
+            PixelFormat format = (bitmap.PixelFormat & PixelFormat.Indexed) != 0 ? PixelFormat.Format32bppArgb : bitmap.PixelFormat;
+            Bitmap newbitmap = new Bitmap(shrink_size.Width, shrink_size.Height, format);
             newbitmap.SetResolution(bitmap.HorizontalResolution, bitmap.VerticalResolution);
             
             //Draw the Canvas

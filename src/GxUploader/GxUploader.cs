@@ -147,10 +147,11 @@ public class AppConfig {
     }
     
     public void ReadAuthRegistry() {
-        Registry.CurrentUser.CreateSubKey(REG_ROOT);
+        Registry.CurrentUser.CreateSubKey(REG_ROOT).Close();
         RegistryKey key = Registry.CurrentUser.OpenSubKey(REG_ROOT);
         
         string s = key.GetValue("Auth") as string;
+        key.Close();
         if (s == null) return;
         
         String[] a = Regex.Split(s, "\\s+");
@@ -171,7 +172,7 @@ public class AppConfig {
     }
 
     public bool WriteAuthRegistry() {
-        Registry.CurrentUser.CreateSubKey(REG_ROOT);
+        Registry.CurrentUser.CreateSubKey(REG_ROOT).Close();
         RegistryKey key = Registry.CurrentUser.OpenSubKey(REG_ROOT, true);
         if (key == null) return false;
         
@@ -182,6 +183,8 @@ public class AppConfig {
         } catch (Exception e) {
             Console.Error.WriteLine(e);
             return false;
+        } finally {
+            key.Close();
         }
 
         return true;
@@ -195,8 +198,9 @@ public class AppConfig {
     }
 
     public bool LoadUploadList(string conf_file) {
+        StreamReader sr = null;
         try {
-            StreamReader sr = new StreamReader(conf_file, Encoding.UTF8);
+            sr = new StreamReader(conf_file, Encoding.UTF8);
             
             string line;
             Photo photo = new Photo();
@@ -247,11 +251,11 @@ public class AppConfig {
                 }
             }
             if (photo.title != "") upload_photos.Add(photo);
-
-            sr.Close();
         } catch (Exception e) {
             Console.Error.WriteLine(e);
             return false;
+        } finally {
+            if (sr != null) sr.Close();
         }
         
         return true;

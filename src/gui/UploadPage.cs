@@ -204,7 +204,9 @@ internal class UploadPage : Page {
       thumb_gc.DrawRectangle(pen_border, 1, 1, thumb_size.Width - 2, thumb_size.Height - 2);
       thumb_gc.Dispose();
       Invoke((MethodInvoker)delegate {
+        Image old_thumb = pictureBoxThumb.Image;
         pictureBoxThumb.Image = thumb;
+        if (old_thumb != null) old_thumb.Dispose();
         pictureBoxThumb.Refresh();
       });
 
